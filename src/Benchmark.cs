@@ -339,6 +339,8 @@ public class BundleItem : INotifyPropertyChanged {
     public string Tagline { get; init; } = "";
     public string Description { get; init; } = "";
     public List<ModItem> Mods { get; init; } = new();
+    public bool Busy => Mods.Any(m => m.Busy);
+    public bool Contains(string id) => Mods.Any(m => m.Info.Id == id);
     public string CountText {
         get {
             int look = Mods.Count(m => m.Info.IsReShade);

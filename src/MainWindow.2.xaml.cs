@@ -109,7 +109,7 @@ namespace TellaNex
         private void LbClose_Click(object sender, RoutedEventArgs e) => CloseLightbox();
 
         private ImageSource LoginPic(int i) =>
-            _loginPics[i] ??= ModItem.Picture($"pack://application:,,,/img/{LoginShots[i].File}.jpg", 1600);
+            _loginPics[i] ??= ModItem.Picture($"pack://application:,,,/img/{LoginShots[i].File}", 1600);
 
         private void LoginView_Visible(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -418,6 +418,13 @@ namespace TellaNex
                 Clipboard.SetText(target.Replace("mailto:", ""));
                 Notify(NoteKind.Info, "Copied", target.Replace("mailto:", "") + " is on your clipboard.");
             }
+        }
+
+        /// <summary>The nearest <typeparamref name="T"/> at or above <paramref name="d"/> in the visual tree.</summary>
+        private static T? FindParent<T>(DependencyObject? d) where T : DependencyObject
+        {
+            while (d != null && d is not T) d = VisualTreeHelper.GetParent(d);
+            return d as T;
         }
     }
 }

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         try
         {
             var took = Stopwatch.StartNew();
-            var u = await Task.Run(() => Updater.Download(Local.Settings.ServerUrl));
+            var u = await Task.Run(() => Updater.Download(Local.Settings.ServerUrl, default));
             if (u == null) return;
             // Everyday updates install on the next start, unless the app has only just
             // opened and nothing is going on yet.
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             {
                 // Mods go in when this starts, not when the app opens.
                 var count = await Task.Run(() => Session.Prepare(_api, (s, p) =>
-                    Dispatcher.Invoke(() => say($"{s} {p:P0}"))));
+                    Dispatcher.Invoke(() => say($"{s} {p:P0}")), default));
                 say(launch
                     ? (count > 0
                         ? $"FiveM is starting with {count} Raldevex Labs mod(s). Keep Raldevex Labs open: the mods leave the mods folder again when FiveM closes."

@@ -2,6 +2,10 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Interop;
 using Microsoft.Win32;
+using System.Windows;
+using System.IO;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace TellaNex;
 
@@ -198,29 +202,32 @@ public partial class MainWindow
         if (_modsFolder == null || it.Busy) return;
         var game = Local.FiveMRunning();
         // A running game holds the mod .rpf open: file swaps silently corrupt it in place.
-        if (game && it.HasLive)
+        if (game && it.Installed)
         {
-            if (!auto) { NavDownloads.IsChecked = true; FooterText.Text = $"Close FiveM first, then install {it.Name} ({it.Folder.Name})."; }
+            if (!auto) { NavDownloads.IsChecked = true; FooterText.Text = $"Close FiveM first, then install {it.Name} ({it.Info.InstallName})."; }
             return;
         }
         it.Busy = true; it.Cts = new CancellationTokenSource();
+        var dl = new DownloadEntry(it) { Stage = "Queued" };
+        _activeDl.Add(dl); UpdateDownloadsBadge();
         // Progress<T> posts back to the UI thread that created it, so these property sets are safe
         // to bind. Both the item and its download row are kept in step.
-        var p = new Progress<(double p, string s)>(v => { it.Progress = v.p; it.Stage = v.s; it.Item.Progress = v.p; it.Item.Stage = v.s; });
+        IProgress<(double p, string s)> p = new Progress<(double p, string s)>(v => { it.Progress = v.p; it.Stage = v.s; dl.Progress = v.p; dl.Stage = v.s; });
+        IProgress<(long done, long total)> bytes = new Progress<(long done, long total)>(v => dl.Bytes(v.done, v.total));
         try
         {
             var info = it.Info;
-            var folder = it.Folder;
-            await RunWithAdmin(() =>
+            // Installs take turns; the row reads "Queued" until this one's turn comes.
+            await _installGate.WaitAsync(it.Cts.Token);
+            try
             {
-                // A catalog entry with a zip URL takes the zip path; every other entry installs
-                // from the repository folder.
-                if (info.ZipUrl != null) return GitHubCatalog.InstallZip(_modsFolder, folder, p, it.Cts.Token);
-                return GitHubCatalog.Install(_modsFolder, folder, p, it.Cts.Token);
-            });
+                await Installer.Install(_api!, info, _modsFolder, (s, x) => p.Report((x, s)), it.Cts.Token, _catalog, (d, t) => bytes.Report((d, t)));
+            }
+            finally { _installGate.Release(); }
             // This is set only after the install succeeded. Cancelled or failed installs keep the
             // previous InstalledVersion.
-            it.InstalledVersion = it.Version;
+            it.InstalledVersion = info.Version;
+            dl.Progress = 1; dl.Stage = "Installed"; dl.Status = DownloadEntry.State.Done;
             FooterText.Text = $"{it.Name} installed." + (game ? " It goes live when FiveM closes." : "");
             if (!auto) Notify(NoteKind.Ok, $"{it.Name} ready", game ? "It goes live the next time you start FiveM." : "Open FiveM and join a server to see it.");
             UpdateDownloadsBadge();
@@ -228,13 +235,15 @@ public partial class MainWindow
         catch (OperationCanceledException)
         {
             FooterText.Text = $"{it.Name}: install cancelled.";
+            dl.Stage = "Cancelled, nothing was changed"; dl.Status = DownloadEntry.State.Cancelled;
         }
         catch (Exception ex)
         {
             FooterText.Text = $"{it.Name}: install failed — {ex.Message}";
+            dl.Stage = ex.Message; dl.Status = DownloadEntry.State.Failed;
             if (!auto) Notify(NoteKind.Bad, it.Name + " didn't install", ex.Message);
         }
-        finally { it.Busy = false; it.Cts = null; }
+        finally { it.Busy = false; it.Cts = null; _activeDl.Remove(dl); _historyDl.Insert(0, dl); UpdateDownloadsBadge(); }
     }
 
     // ---- Installed on this PC ----
@@ -333,10 +342,10 @@ public partial class MainWindow
         // days) shows as "yesterday".
         var span = DateTime.Now - t;
         if (span.TotalMinutes < 1) return "just now";
-        if (span.TotalHours < 1) return Plural((int)span.TotalMinutes, "minute");
-        if (span.TotalDays < 1) return Plural((int)span.TotalHours, "hour");
+        if (span.TotalHours < 1) return Ago((int)span.TotalMinutes, "minute");
+        if (span.TotalDays < 1) return Ago((int)span.TotalHours, "hour");
         if (span.TotalDays < 2) return "yesterday";
-        return Plural((int)span.TotalDays, "day");
+        return Ago((int)span.TotalDays, "day");
     }
 
     private void DownloadsBrowse_Click(object sender, RoutedEventArgs e) => NavMods.IsChecked = true;
@@ -475,7 +484,7 @@ public partial class MainWindow
             {
                 var adv = AdvancedRow("Waiting for admin permission...", "InkSoft");
                 var lines = await Task.Run(() => OptimizerAdmin.RunElevated(
-                    boostMouse: false, hvci: HvciBox.IsVisible && HvciBox.IsChecked == true));
+                    undo: false, hvci: HvciBox.IsVisible && HvciBox.IsChecked == true));
                 // A null result means elevation was refused.
                 if (lines == null) { adv.Result = "Cancelled (admin not allowed)"; adv.Tone = "Warn"; }
                 else ShowAdvanced(adv, lines);

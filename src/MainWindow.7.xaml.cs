@@ -25,16 +25,4 @@ public partial class MainWindow
 
     /// <summary>One row of the 'Recently changed' list.</summary>
     public record RecentRow(string Title, string When, string Exact);
-
-    private async void InstallBundle_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as Button)?.Tag is not BundleItem b) return;
-        // Busy mods are left out so a second click doesn't start a mod twice.
-        var todo = b.Mods.Where(m => !m.Busy && (!m.Installed || m.UpdateAvailable)).ToList();
-        if (todo.Count == 0) { FooterText.Text = b.Name + ": everything is installed and up to date."; return; }
-        // Every outstanding mod starts at once and they run side by side; the footer confirmation
-        // is skipped here, so InstallItem is called with false so each result can surface on its
-        // own.
-        await Task.WhenAll(todo.Select(m => InstallItem(m, false)));
-    }
 }

@@ -54,7 +54,7 @@ namespace TellaNex
             if (heavy.Count > 0)
             {
                 var answer = MessageBox.Show(this,
-                    $"Close these to give {game.Name} more RAM and CPU?\n\n{string.Join(", ", heavy.Select(h => h.Label))}\n\n" +
+                    $"Close these to give {game.Name} more RAM and CPU?\n\n{string.Join(", ", heavy.Select(h => h.Name))}\n\n" +
                     "Browsers are only asked to close (they keep their tabs). Steam and Discord are never closed.\n\n" +
                     "Yes = close and play · No = just play",
                    "Orchard Mods — Play mode", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
@@ -66,7 +66,7 @@ namespace TellaNex
                     GamesMsg.Text = "Closing background apps...";
                     // Closing apps runs off the UI thread so the window stays responsive while it
                     // waits.
-                    await Task.Run(() => PlayMode.FreeUp());
+                    await Task.Run(() => PlayMode.Close(heavy));
                 }
             }
 
@@ -78,7 +78,7 @@ namespace TellaNex
             GamesMsg.Text = "Starting " + game.Name + "… it gets boosted as soon as it's running.";
             // A null pid means the game was not seen running, and the message reports the boost as
             // skipped.
-            var pid = await Task.Run(() => PlayMode.WatchForStart(game));
+            var pid = await Task.Run(() => PlayMode.WaitAndBoost(game));
             GamesMsg.Text = pid != null
                 ? "✓ " + game.Name + " is running and boosted (above-normal priority, full-speed cores). Have fun!"
                 : game.Name + " didn't start within 3 minutes — boost skipped.";

@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     [DllImport("gdi32.dll")] private static extern IntPtr CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h);
     [DllImport("user32.dll")] private static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool redraw);
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr hWnd, int attr, ref int value, int size);
+    private const int DWMWA_WINDOW_CORNER_PREFERENCE = 33, DWMWCP_ROUND = 2;
 
     private DateTime _expires;
     private int _lbi;
@@ -36,7 +37,7 @@ public partial class MainWindow : Window
     // (to change its photo) and clicking one (to open it larger) stay different.
     private Point _bannerFrom;
 
-    private static readonly (string File, string Place)[] LoginShots =
+    private static readonly (string File, string Caption)[] LoginShots =
     {
         ("disk-speed.jpg",    "Clear game files, cache and temp"),
         ("cleanmemory.jpg",   "Free up RAM and console memory"),

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using TellaNex.Pages;
-using TellaNex.Services;
 
 namespace TellaNex;
 
@@ -16,7 +14,7 @@ namespace TellaNex;
 // Hardware facts come from one PowerShell request plus local registry/file reads.
 public static class PcCheck
 {
-    public record Row(string Title, string Result, string Tone, string Advice) { } // Ok | Warn | Bad | InkSoft(neutral info)
+    public record Row(string Title, string Result, string Tone, string Advice = "") { } // Ok | Warn | Bad | InkSoft(neutral info)
 
     public static List<Row> Run()
     {

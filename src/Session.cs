@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using PelsaRex.Shared;
+using System.IO;
 
 namespace TellaNex;
 

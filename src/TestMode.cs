@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using PelsaRex.Shared;
+using System.IO;
 
 // Modes chosen by the first program argument. Each mode does its job and writes its result; once the result file
 // the caller named has been created, it always gets a result, even when the work then fails.

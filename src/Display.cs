@@ -1,0 +1,6 @@
+namespace TellaNex;
+
+public static class Display
+{
+    public static List<MonitorMode> Monitors() => throw new NotImplementedException();
+}
