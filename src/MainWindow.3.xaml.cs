@@ -82,6 +82,8 @@ public partial class MainWindow : Window
         };
         Loaded += async (_, _) =>
         {
+            // "snapshot <png> <view> …" renders that view to a PNG and exits; no session is touched.
+            if (_args.Length >= 3 && _args[0] == "snapshot") { await Snapshot(_args[1], _args[2]); return; }
             // Park returns below zero and InMods is still set when mods from an earlier run are
             // still in place, so the exit of that FiveM is watched here and the mods leave when it
             // closes.
