@@ -82,6 +82,8 @@ public partial class MainWindow : Window
         };
         Loaded += async (_, _) =>
         {
+            // "snapshot <png> <view> …" renders that view to a PNG and exits; no session is touched.
+            if (_args.Length >= 3 && _args[0] == "snapshot") { await Snapshot(_args[1], _args[2]); return; }
             // Park returns below zero and InMods is still set when mods from an earlier run are
             // still in place, so the exit of that FiveM is watched here and the mods leave when it
             // closes.
@@ -111,7 +113,7 @@ public partial class MainWindow : Window
         try
         {
             var took = Stopwatch.StartNew();
-            var u = await Task.Run(() => Updater.Download(Local.Settings.ServerUrl));
+            var u = await Task.Run(() => Updater.Download(Local.Settings.ServerUrl, default));
             if (u == null) return;
             // Everyday updates install on the next start, unless the app has only just
             // opened and nothing is going on yet.
@@ -157,7 +159,7 @@ public partial class MainWindow : Window
             {
                 // Mods go in when this starts, not when the app opens.
                 var count = await Task.Run(() => Session.Prepare(_api, (s, p) =>
-                    Dispatcher.Invoke(() => say($"{s} {p:P0}"))));
+                    Dispatcher.Invoke(() => say($"{s} {p:P0}")), default));
                 say(launch
                     ? (count > 0
                         ? $"FiveM is starting with {count} Raldevex Labs mod(s). Keep Raldevex Labs open: the mods leave the mods folder again when FiveM closes."
