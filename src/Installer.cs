@@ -80,22 +80,6 @@ public static class Installer
         var part = Path.Combine(modsFolder, "." + mod.InstallName + ".part");
         var cached = Path.Combine(Session.CacheDir, mod.Id + ".pjm");
 
-        // Decrypt a file into the part file and check it against the expected hash.
-        async Task Fetch(string file, string text, double at, double span)
-        {
-            stage(text, at);
-            await using (var inp = File.OpenRead(file))
-            await using (var outp = File.Create(part))
-                await PjCrypto.DecryptAsync(inp, outp, Convert.FromBase64String(key.Key),
-                    d => stage(text, at + span * d / Math.Max(1L, key.Size)), ct);
-            string sha;
-            await using (var f = File.OpenRead(part))
-                sha = PjCrypto.Sha256Hex(f);
-            // Only a copy whose hash matches the key reaches any later step.
-            if (sha != key.Sha256)
-                throw new InvalidDataException("Downloaded file doesn't match (corrupted). Try again.");
-        }
-
         try
         {
             // A copy already on this PC is used as-is; the download happens only when there is none
@@ -104,7 +88,7 @@ public static class Installer
             // A cached copy that fails to decrypt, fails the hash or can't be read is dropped and
             // downloaded again; other failures still stop the install.
             if (!test && File.Exists(cached))
-                try { await Fetch(cached, "Checking the copy already on this PC...", 0.05, 0.9); src = cached; }
+                try { await Fetch(cached, part, key, stage, "Checking the copy already on this PC...", 0.05, 0.9, ct); src = cached; }
                 catch (Exception e) when (e is InvalidDataException or System.Security.Cryptography.CryptographicException or IOException)
                 { /* fetched again below */ }
             if (src == enc)
@@ -116,7 +100,7 @@ public static class Installer
                     stage($"Downloading {d / 1048576.0:F1} / {Math.Max(t, d) / 1048576.0:F1} MB", t > 0 ? 0.05 + 0.75 * d / t : 0.4);
                     bytes?.Invoke(d, t);
                 }, ct);
-                await Fetch(enc, "Unpacking...", 0.8, 0.15);
+                await Fetch(enc, part, key, stage, "Unpacking...", 0.8, 0.15, ct);
             }
             // The game is checked again because the download can take long enough for it to be
             // started meanwhile.
@@ -225,6 +209,23 @@ public static class Installer
             try { if (File.Exists(enc)) File.Delete(enc); } catch { }
             try { if (File.Exists(part)) File.Delete(part); } catch { }
         }
+    }
+
+    /// <summary>Decrypt a file into the part file and check it against the expected hash.</summary>
+    internal static async Task Fetch(string file, string part, KeyResult key, Action<string, double> stage,
+        string text, double at, double span, CancellationToken ct)
+    {
+        stage(text, at);
+        await using (var inp = File.OpenRead(file))
+        await using (var outp = File.Create(part))
+            await PjCrypto.DecryptAsync(inp, outp, Convert.FromBase64String(key.Key),
+                d => stage(text, at + span * d / Math.Max(1L, key.Size)), ct);
+        string sha;
+        await using (var f = File.OpenRead(part))
+            sha = PjCrypto.Sha256Hex(f);
+        // Only a copy whose hash matches the key reaches any later step.
+        if (sha != key.Sha256)
+            throw new InvalidDataException("Downloaded file doesn't match (corrupted). Try again.");
     }
 
     /// <summary>Remove every installed mod. Returns the number removed, or -1 while FiveM is open.</summary>
