@@ -1,5 +1,20 @@
+using System.Runtime.CompilerServices;
+
 namespace TellaNex.Tests;
 
-/// <summary>Tests that set environment variables (PJ_DATA_DIR…) run one at a time.</summary>
+/// <summary>Tests that share the data folder (Local.Installed, settings) run one at a time.</summary>
 [CollectionDefinition("env", DisableParallelization = true)]
 public class EnvCollection {}
+
+static class TempHome
+{
+    // Set before any of the program's classes read them: its data folder, the user's folders and temp.
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        var root = Directory.CreateTempSubdirectory("pelsarex-tests-").FullName;
+        foreach (var (v, sub) in new[] { ("PJ_DATA_DIR", "data"), ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "local"), ("TMPDIR", "tmp") })
+            Environment.SetEnvironmentVariable(v, Directory.CreateDirectory(Path.Combine(root, sub)).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
+    }
+}

@@ -1,13 +1,11 @@
 namespace TellaNex.Tests;
 
-/// <summary>Local.Dir is read once per run from PJ_DATA_DIR: the first test that needs it sets a temp folder.</summary>
+/// <summary>Local.Dir is read once per run from PJ_DATA_DIR, which TempHome points at a temp folder.</summary>
 static class DataDir
 {
     public static void Reset()
     {
-        if (Environment.GetEnvironmentVariable("PJ_DATA_DIR") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("PJ_DATA_DIR", Directory.CreateTempSubdirectory("pelsarex-data").FullName);
-        Assert.StartsWith(Path.GetTempPath(), Local.Dir);   // never the real profile
+        Assert.Equal(Environment.GetEnvironmentVariable("PJ_DATA_DIR"), Local.Dir);   // never the real profile
         foreach (var f in new[] { "settings.json", "installed.json" }) File.Delete(Path.Combine(Local.Dir, f));
     }
 }

@@ -78,8 +78,6 @@ public class ScanTests
 	public void QuarantineMovesTheFileAndUndoPutsItBack()
 	{
 		var dir = Directory.CreateTempSubdirectory("pj_scan_").FullName;
-		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PJ_DATA_DIR")))
-			Environment.SetEnvironmentVariable("PJ_DATA_DIR", Path.Combine(dir, "data"));
 		var file = Path.Combine(dir, "miner.exe");
 		File.WriteAllText(file, "payload");
 		var f = new ScanPc.Finding("miner.exe", "✗", "Bad", "", file);

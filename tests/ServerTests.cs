@@ -1,7 +1,6 @@
 // The stand-in links PjCrypto too: it is reached through its own alias.
 extern alias stub;
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -9,19 +8,6 @@ using stub::ModServer;
 using PelsaRex.Shared;
 
 namespace TellaNex.Tests;
-
-static class TempHome
-{
-    // Set before any of the program's classes read them: its data folder, the user's folders and temp.
-    [ModuleInitializer]
-    internal static void Init()
-    {
-        var root = Directory.CreateTempSubdirectory("pelsarex-tests-").FullName;
-        foreach (var (v, sub) in new[] { ("PJ_DATA_DIR", "data"), ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "local"), ("TMPDIR", "tmp") })
-            Environment.SetEnvironmentVariable(v, Directory.CreateDirectory(Path.Combine(root, sub)).FullName);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
-    }
-}
 
 /// <summary>The stand-in server on a data folder made here, open to a token that only this code holds.</summary>
 public sealed class StandInData : IAsyncLifetime
@@ -73,7 +59,7 @@ public sealed class StandInData : IAsyncLifetime
 }
 
 // The install and play tests share the program's installed list: they run one at a time.
-[Collection("Local state")]
+[Collection("env")]
 public class ServerTests(StandInData s) : IClassFixture<StandInData>
 {
     static readonly CancellationToken None = CancellationToken.None;
