@@ -1,0 +1,73 @@
+using System.Globalization;
+using TellaNex;
+
+namespace TellaNex.Tests;
+
+// FiveM.app is found under the user's local data folder, which is XDG_DATA_HOME here; it points
+// at a temp folder for the test and back afterwards.
+public class OptimizerTests
+{
+    static void File_(string path, int bytes)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, new byte[bytes]);
+    }
+
+    [Fact]
+    public void ClearFiveMCache_empties_the_cache_folders_and_server_files_only_when_asked()
+    {
+        var root = Directory.CreateTempSubdirectory("pj-opt-").FullName;
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        try
+        {
+            var data = Path.Combine(root, "FiveM", "FiveM.app", "data");
+            File_(Path.Combine(data, "cache", "subprocess", "a.bin"), 1000);
+            File_(Path.Combine(data, "cache", "b.bin"), 500);
+            File_(Path.Combine(data, "server-cache", "c.bin"), 2000);
+            File_(Path.Combine(data, "server-cache-priv", "srv", "d.bin"), 4000);
+            // A link inside the cache to a folder outside it: what it points at is not FiveM's.
+            var outside = Path.Combine(root, "keep");
+            File_(Path.Combine(outside, "mine.txt"), 300);
+            Directory.CreateSymbolicLink(Path.Combine(data, "cache", "link"), outside);
+
+            Assert.Equal(1500, Optimizer.FolderSize("cache"));
+            Assert.Equal(0, Optimizer.FolderSize("nothing-here"));
+
+            // A dry run reports the size and deletes nothing.
+            Assert.Equal(3500, Optimizer.ClearFiveMCache(false, true));
+            Assert.True(File.Exists(Path.Combine(data, "cache", "subprocess", "a.bin")));
+
+            Assert.Equal(3500, Optimizer.ClearFiveMCache(false, false));
+            Assert.Equal(0, Optimizer.FolderSize("cache") + Optimizer.FolderSize("server-cache"));
+            Assert.False(Directory.Exists(Path.Combine(data, "cache", "subprocess")));
+            Assert.Equal(4000, Optimizer.FolderSize("server-cache-priv"));
+            Assert.True(File.Exists(Path.Combine(outside, "mine.txt")));
+
+            Assert.Equal(4000, Optimizer.ClearFiveMCache(true, false));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(data, "server-cache-priv")));
+            Assert.Equal(0, Optimizer.ClearFiveMCache(true, false));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public void Size_is_in_MB_below_a_GB_and_keeps_a_point_in_any_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // writes 1,2 where the report reads 1.2
+        try
+        {
+            Assert.Equal("0 MB", Optimizer.Size(0));
+            Assert.Equal("350 MB", Optimizer.Size(350L << 20));
+            Assert.Equal("1023 MB", Optimizer.Size((1L << 30) - 1));
+            Assert.Equal("1.0 GB", Optimizer.Size(1L << 30));
+            Assert.Equal("1.2 GB", Optimizer.Size(1_288_490_189));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+}
