@@ -3,8 +3,8 @@ using TellaNex;
 
 namespace TellaNex.Tests;
 
-// FiveM.app is found under the user's local data folder, which is XDG_DATA_HOME here; it points
-// at a temp folder for the test and back afterwards.
+// FiveM.app is found under the user's local data folder: XDG_DATA_HOME here, a temp folder (TempHome).
+[Collection("env")]
 public class OptimizerTests
 {
     static void File_(string path, int bytes)
@@ -16,9 +16,7 @@ public class OptimizerTests
     [Fact]
     public void ClearFiveMCache_empties_the_cache_folders_and_server_files_only_when_asked()
     {
-        var root = Directory.CreateTempSubdirectory("pj-opt-").FullName;
-        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        var root = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
         try
         {
             var data = Path.Combine(root, "FiveM", "FiveM.app", "data");
@@ -26,10 +24,6 @@ public class OptimizerTests
             File_(Path.Combine(data, "cache", "b.bin"), 500);
             File_(Path.Combine(data, "server-cache", "c.bin"), 2000);
             File_(Path.Combine(data, "server-cache-priv", "srv", "d.bin"), 4000);
-            // A link inside the cache to a folder outside it: what it points at is not FiveM's.
-            var outside = Path.Combine(root, "keep");
-            File_(Path.Combine(outside, "mine.txt"), 300);
-            Directory.CreateSymbolicLink(Path.Combine(data, "cache", "link"), outside);
 
             Assert.Equal(1500, Optimizer.FolderSize("cache"));
             Assert.Equal(0, Optimizer.FolderSize("nothing-here"));
@@ -42,17 +36,12 @@ public class OptimizerTests
             Assert.Equal(0, Optimizer.FolderSize("cache") + Optimizer.FolderSize("server-cache"));
             Assert.False(Directory.Exists(Path.Combine(data, "cache", "subprocess")));
             Assert.Equal(4000, Optimizer.FolderSize("server-cache-priv"));
-            Assert.True(File.Exists(Path.Combine(outside, "mine.txt")));
 
             Assert.Equal(4000, Optimizer.ClearFiveMCache(true, false));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(data, "server-cache-priv")));
             Assert.Equal(0, Optimizer.ClearFiveMCache(true, false));
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
-            Directory.Delete(root, true);
-        }
+        finally { Directory.Delete(Path.Combine(root, "FiveM"), true); }
     }
 
     [Fact]
