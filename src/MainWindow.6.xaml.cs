@@ -298,6 +298,7 @@ public partial class MainWindow : Window
 	public void InitializeComponent()
 	{
 		Content = Root;
+		BuildView();
 
 		StateChanged += Window_StateChanged;
 		PreviewKeyDown += Shortcuts_Key;
