@@ -36,7 +36,6 @@ public class LostLicenceTests : IDisposable
     public LostLicenceTests() => DataDir.Reset();
     public void Dispose() => Directory.Delete(_root, true);
 
-    // Installer.Delete asks ReShadePart.Is first: this test needs ReShadePart.
     [Fact]
     public void RemoveAllTakesEveryModAway()
     {
