@@ -1,4 +1,3 @@
-using System.IO.Compression;
 
 namespace TellaNex.Tests;
 
@@ -7,14 +6,8 @@ public class CitizenPartTests : IDisposable
     readonly string _root = Directory.CreateTempSubdirectory("pelsarex-citizen").FullName;
     public void Dispose() => Directory.Delete(_root, true);
 
-    string Zip(params (string Name, string Text)[] files)
-    {
-        var p = Path.Combine(_root, Guid.NewGuid().ToString("N") + ".zip");
-        using var z = ZipFile.Open(p, ZipArchiveMode.Create);
-        foreach (var (n, t) in files)
-            using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(t);
-        return p;
-    }
+    string Zip(params (string Name, string Text)[] files) =>
+        TestZip.Write(Path.Combine(_root, Guid.NewGuid().ToString("N") + ".zip"), files);
 
     [Fact]
     public void EntriesPassOnlyCompiledShaders()

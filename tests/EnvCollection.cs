@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 
 namespace TellaNex.Tests;
@@ -16,5 +17,17 @@ static class TempHome
         foreach (var (v, sub) in new[] { ("PJ_DATA_DIR", "data"), ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "local"), ("TMPDIR", "tmp") })
             Environment.SetEnvironmentVariable(v, Directory.CreateDirectory(Path.Combine(root, sub)).FullName);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
+    }
+}
+
+static class TestZip
+{
+    /// <summary>Writes a zip at <paramref name="path"/> holding each file with its text; returns the path.</summary>
+    public static string Write(string path, params (string Name, string Text)[] files)
+    {
+        using var z = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (n, t) in files)
+            using (var w = new StreamWriter(z.CreateEntry(n).Open())) w.Write(t);
+        return path;
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 
 namespace TellaNex.Tests;
 
@@ -16,10 +15,7 @@ public class PartsTests : IDisposable
     {
         var zip = ReShadePart.ParkedZip(Mods, id);
         Directory.CreateDirectory(Path.GetDirectoryName(zip)!);
-        using var z = ZipFile.Open(zip, ZipArchiveMode.Create);
-        foreach (var (name, text) in files)
-            using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
-        return zip;
+        return TestZip.Write(zip, files);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 // The stand-in links PjCrypto too: it is reached through its own alias.
 extern alias stub;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -26,12 +25,7 @@ public sealed class StandInData : IAsyncLifetime
         installName = id + (kind == "addon" ? ".pjp" : kind is "citizen" or "reshade" ? ".zip" : ".rpf"),
     };
 
-    internal static void Zip(string path, params string[] entries)
-    {
-        using var z = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var e in entries)
-            using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write(e);
-    }
+    internal static void Zip(string path, params string[] entries) => TestZip.Write(path, entries.Select(e => (e, e)).ToArray());
 
     public async Task InitializeAsync()
     {
