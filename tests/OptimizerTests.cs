@@ -14,7 +14,7 @@ public class OptimizerTests
     }
 
     [Fact]
-    public void ClearFiveMCache_empties_the_cache_folders_and_server_files_only_when_asked()
+    public void ClearFiveMCacheEmptiesTheCacheFoldersAndServerFilesOnlyWhenAsked()
     {
         var root = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
         try
@@ -45,7 +45,7 @@ public class OptimizerTests
     }
 
     [Fact]
-    public void Size_is_in_MB_below_a_GB_and_keeps_a_point_in_any_culture()
+    public void SizeIsInMBBelowAGBAndKeepsAPointInAnyCulture()
     {
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // writes 1,2 where the report reads 1.2
