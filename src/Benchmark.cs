@@ -180,7 +180,8 @@ public static class Benchmark {
         File.WriteAllText(StorePath, JsonSerializer.Serialize(runs, new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    public static void Add(BenchRun run) { var runs = Load(); runs.Add(run); Save(runs); }
+    // Read without Load's fallback: a locked or damaged file throws instead of being overwritten.
+    public static void Add(BenchRun run) { var runs = File.Exists(StorePath) ? JsonSerializer.Deserialize<List<BenchRun>>(File.ReadAllText(StorePath)) ?? new() : new(); runs.Add(run); Save(runs); }
     public static void Clear() { try { File.Delete(StorePath); } catch { } }
 
     /// <summary>The watched game: the running game that uses the most
@@ -235,7 +236,7 @@ public static class Benchmark {
             var run = Compute(ParseCsv(File.ReadLines(csv)));
             run.Id = uid; run.Label = label; run.Game = game; run.When = DateTime.Now;
             run.Load = load1;
-            var runs = Load(); runs.Add(run); Save(runs);
+            Add(run);
             return (run, null);
         } catch (Exception e) when (e is InvalidOperationException or InvalidDataException or IOException) {
             return (null, e.Message);

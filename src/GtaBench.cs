@@ -151,22 +151,24 @@ public static class GtaBench
         if (!File.Exists(PendingPath) || GameRunning()) return;
         try
         {
-            if (JsonSerializer.Deserialize<Pending>(File.ReadAllText(PendingPath)) is { } pending) Restore(pending);
-            // If Restore throws, the catch skips this delete, so the restore is retried next time.
+            if (JsonSerializer.Deserialize<Pending>(File.ReadAllText(PendingPath)) is { } pending && !Restore(pending)) return;
+            // If Restore throws or fails, this delete is skipped, so the restore is retried next time.
             File.Delete(PendingPath);
         }
         catch { }
     }
 
-    private static void Restore(Pending p)
+    // False when the admin helper couldn't put commandline.txt back: the pending file is then kept.
+    private static bool Restore(Pending p)
     {
         if (p.SettingsOld != null) File.WriteAllText(SettingsPath, p.SettingsOld);
         else try { File.Delete(SettingsPath); } catch { }
         // The admin helper keeps its own backup of commandline.txt, so CmdOld isn't used on this
-        // path.
-        if (p.CmdAdmin) { Elevated("off"); return; }
+        // path. Without that backup the helper changed nothing, and no prompt is needed.
+        if (p.CmdAdmin) return !File.Exists(AdminBak) || Elevated("off") == null;
         var cmd = Path.Combine(p.Dir, "commandline.txt");
         if (p.CmdOld != null) File.WriteAllText(cmd, p.CmdOld); else File.Delete(cmd);
+        return true;
     }
 
     // Failures are returned as a message (never thrown): nothing here is worth crashing the app for.
@@ -208,8 +210,7 @@ public static class GtaBench
                 File.WriteAllText(PendingPath, JsonSerializer.Serialize(p));
                 if (Elevated("on") is { } why)
                 {
-                    Restore(p);
-                    File.Delete(PendingPath);
+                    if (Restore(p)) File.Delete(PendingPath);
                     return (null, why);
                 }
             }
@@ -225,8 +226,7 @@ public static class GtaBench
                 proc = Process.GetProcessesByName("GTA5").FirstOrDefault();
                 if (proc == null && DateTime.Now - deadline > TimeSpan.FromMinutes(10))
                 {
-                    Restore(p);
-                    File.Delete(PendingPath);
+                    if (Restore(p)) File.Delete(PendingPath);
                     return (null, "GTA V didn't start within 10 minutes (launcher update or sign-in?). Nothing was changed.");
                 }
                 Thread(2);
@@ -236,14 +236,13 @@ public static class GtaBench
                 if (!proc.WaitForExit((int)TimeSpan.FromMinutes(20).TotalMilliseconds))
                     return (null, "The benchmark took over 20 minutes. Close GTA V; your settings are put back the next time you open Benchmark.");
             Thread(3); // the .txt files are written a moment after the game closes
-            Restore(p);
-            File.Delete(PendingPath);
+            if (Restore(p)) File.Delete(PendingPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
         {
             // Restores only once the game is gone. Otherwise the pending file is left for a later
             // call.
-            if (!GameRunning()) { try { Restore(p); File.Delete(PendingPath); } catch { } }
+            if (!GameRunning()) { try { if (Restore(p)) File.Delete(PendingPath); } catch { } }
             return (null, "Couldn't run the GTA V benchmark: " + ex.Message);
         }
 

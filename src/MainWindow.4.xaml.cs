@@ -114,7 +114,7 @@ public partial class MainWindow
         // FindIndex finds the look mod that triggered the offer, and +1 places particles straight
         // after it. For example, a queue of [a, panorama_visual, b] becomes [a, panorama_visual,
         // partikel, b].
-        if (offerDl != null) queue.Insert(queue.FindIndex(m => m.Info.Id == offerDl.Info.Id) + 1, offerDl);
+        if (offerDl != null) queue.Insert(queue.FindIndex(m => m.Info.Id == "panorama_visual") + 1, offerDl);
         if (queue.Count == 0) { Notify(NoteKind.Ok, b.Name + " already installed", "Open Mods to update it anytime."); return; }
         Notify(NoteKind.Ok, "Downloading " + b.Name, "Each mod downloads in turn. Keep FiveM closed until it finishes.");
         foreach (var m in queue)
@@ -483,8 +483,9 @@ public partial class MainWindow
             if (AdvBox.IsChecked == true)
             {
                 var adv = AdvancedRow("Waiting for admin permission...", "InkSoft");
-                var lines = await Task.Run(() => OptimizerAdmin.RunElevated(
-                    undo: false, hvci: HvciBox.IsVisible && HvciBox.IsChecked == true));
+                // Read here: the box can't be read from the background thread.
+                var hvci = HvciBox.IsVisible && HvciBox.IsChecked == true;
+                var lines = await Task.Run(() => OptimizerAdmin.RunElevated(undo: false, hvci: hvci));
                 // A null result means elevation was refused.
                 if (lines == null) { adv.Result = "Cancelled (admin not allowed)"; adv.Tone = "Warn"; }
                 else ShowAdvanced(adv, lines);

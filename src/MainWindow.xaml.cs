@@ -294,11 +294,13 @@ public partial class MainWindow : Window
         // A photo that has to download says so instead of sitting blank, and the
         // blank would otherwise read as "there is no better photo than this one".
         LbOffline.Text = "Loading the photo…";
-        if (img is not BitmapSource bmp || !bmp.IsDownloading) { LbOffline.Visibility = Visibility.Collapsed; return; }
+        // The before image, watched second, never hides the notice that its after image still needs.
+        if (img is not BitmapSource bmp || !bmp.IsDownloading) { if (img == LbAfter.Source) LbOffline.Visibility = Visibility.Collapsed; return; }
         LbOffline.Visibility = Visibility.Visible;
         // The divider is laid out from LbAfter's size, which is only known once the download ends.
-        bmp.DownloadCompleted += (_, _) => { LbOffline.Visibility = Visibility.Collapsed; UpdateDivider(); };
-        bmp.DownloadFailed += (_, _) => LbOffline.Text = "This photo could not load. Check your internet connection.";
+        // A photo the user has already left says nothing about the one shown now.
+        bmp.DownloadCompleted += (_, _) => { if (LbAfter.Source == img || LbBefore.Source == img) { LbOffline.Visibility = Visibility.Collapsed; UpdateDivider(); } };
+        bmp.DownloadFailed += (_, _) => { if (LbAfter.Source == img || LbBefore.Source == img) LbOffline.Text = "This photo could not load. Check your internet connection."; };
     }
 
     // --- Zoom and pan --------------------------------------------------------

@@ -311,13 +311,13 @@ $r | ConvertTo-Json -Depth 4 -Compress");
         return 0;
     }
 
-    static bool SameChannel(List<JsonElement> sticks)
+    internal static bool SameChannel(List<JsonElement> sticks)
     {
-        // Takes the letter or digit after Controller, Channel or DIMM from the locator plus bank
-        // label. Any stick with no match becomes "?", which makes the result false, so unreadable
-        // labels never produce a warning.
-        var channels = sticks.Select(s => Regex.Match(Str(s, "DeviceLocator") + " " + Str(s, "BankLabel"), @"(?:Controller|Channel|DIMM[_ ]?)([A-D01])", RegexOptions.IgnoreCase))
-                             .Select(m => m.Success ? m.Groups[1].Value.ToUpperInvariant() : "?").ToList();
+        // Takes the letters or digits after Controller and Channel together (Controller0-ChannelA),
+        // else the first one after DIMM, from the locator plus bank label. Any stick with no match
+        // becomes "?", which makes the result false, so unreadable labels never produce a warning.
+        var channels = sticks.Select(s => Regex.Matches(Str(s, "DeviceLocator") + " " + Str(s, "BankLabel"), @"(?:(Controller|Channel)|DIMM[_ ]?)([A-D01])", RegexOptions.IgnoreCase))
+                             .Select(ms => ms.Count == 0 ? "?" : string.Concat(ms.Where(m => m.Groups[1].Success).DefaultIfEmpty(ms[0]).Select(m => m.Groups[2].Value)).ToUpperInvariant()).ToList();
         return channels.All(c => c != "?") && channels.Distinct().Count() == 1;
     }
 
@@ -344,9 +344,10 @@ $r | ConvertTo-Json -Depth 4 -Compress");
         // Closing stdin ends the script for "-Command -"; without it PowerShell keeps waiting for
         // more input.
         p.StandardInput.Write(script); p.StandardInput.Close();
-        // Stderr is drained as well so the child never blocks on a full error pipe. Stdout is read
-        // to the end before the wait, so the 60 s limit only covers exit after output has closed.
-        string o = p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd(); p.WaitForExit(60000);
+        // Stderr is drained in the background so the child never blocks on a full error pipe.
+        // Stdout is read to the end before the wait, so the 60 s limit only covers exit after
+        // output has closed.
+        p.BeginErrorReadLine(); string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(60000);
         return o;
     }
 

@@ -250,8 +250,9 @@ public static class NvProfile
             // The destroy function is looked up before loading, so Dispose does not need a lookup
             // that could throw.
             _destroy = F<D1>(0xDAD9CFF8u);
-            if (F<D1>(0x375DBD6Bu)(H) != 0) throw new InvalidOperationException("NVAPI load failed");
-            if (F<DProfile>(0xDA8466A0u)(H, out Base) != 0) throw new InvalidOperationException("NVAPI profile failed");
+            // A failure from here on destroys the session itself: the caller never gets it to dispose.
+            if (F<D1>(0x375DBD6Bu)(H) != 0) { Dispose(); throw new InvalidOperationException("NVAPI load failed"); }
+            if (F<DProfile>(0xDA8466A0u)(H, out Base) != 0) { Dispose(); throw new InvalidOperationException("NVAPI profile failed"); }
         }
         public void Save() { if (F<D1>(0xFCBC7E14u)(H) != 0) throw new InvalidOperationException("NVAPI save failed"); }
         /// <summary>

@@ -50,8 +50,8 @@ public static class Updater
                 await using var src = await http.GetStreamAsync(url, ct);
                 // Written to .part first, so an interrupted download never leaves a file under the
                 // final name.
-                await using var dst = File.Create(exe + ".part");
-                await src.CopyToAsync(dst, ct);
+                await using (var dst = File.Create(exe + ".part"))
+                    await src.CopyToAsync(dst, ct);
                 File.Move(exe + ".part", exe, true);
             }
             // Hashed again after downloading, so a mismatch after a fresh download deletes the

@@ -149,7 +149,8 @@ public static class PjCrypto
         var pt = new byte[(lastC - first + 1) * ChunkSize];
         using var gcm = new AesGcm(key, 16);
         int p = 0, w = 0;
-        for (long i = first; i <= lastC; i++)
+        // A chunk past the file's last record ends the loop; the range check below then rejects it.
+        for (long i = first; i <= lastC && p + 4 <= buf.Length; i++)
         {
             int n = BinaryPrimitives.ReadInt32LittleEndian(buf.AsSpan(p, 4));
             if (n < 0 || n > ChunkSize || p + 4 + n + 16 > buf.Length)
