@@ -12,7 +12,7 @@ using System.Windows.Shell;
 namespace TellaNex;
 
 /// <summary>
-/// The window's view, built in code: every named element of MainWindow.6 placed once under Root,
+/// The window's view, built in code: every named element of MainWindow.Elements placed once under Root,
 /// and an item template for each list the code fills. Called from InitializeComponent before the
 /// handlers are wired, so setting the first checked buttons here raises nothing.
 /// </summary>
