@@ -72,7 +72,7 @@ public partial class App : Application
         // Helper modes: do their work and exit without a window.
         if (e.Args.Length >= 2 && e.Args[0].StartsWith("--optimize-"))
         {
-            Shutdown(TestMode.Optimize(e.Args));
+            Shutdown(HelperMode.Optimize(e.Args));
             return;
         }
         if (e.Args.Length >= 1 && e.Args[0] == "--gta-cmdline") { Shutdown(GtaBench.AdminHelper(e.Args)); return; }

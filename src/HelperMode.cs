@@ -6,7 +6,7 @@ using System.IO;
 // the caller named has been created, it always gets a result, even when the work then fails.
 namespace TellaNex;
 
-public static class TestMode
+public static class HelperMode
 {
     public static int Optimize(string[] a)
     {
