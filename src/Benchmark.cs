@@ -45,7 +45,7 @@ public static class Benchmark {
 
         // Turns the average of the slowest share of frames back into FPS, always using at least
         // one frame. With 6000 frames and 0.001, it averages the 6 worst frames.
-        double si(double share) => 1000.0 / worst.Take(Math.Max(1, (int)Math.Ceiling(f.Length * share))).Average();
+        double LowFps(double share) => 1000.0 / worst.Take(Math.Max(1, (int)Math.Ceiling(f.Length * share))).Average();
 
         // Stutters are judged against the frames around them, not the overall
         // average: a sudden pause is a defect; steadily dropping from 300 to
@@ -89,8 +89,8 @@ public static class Benchmark {
             Seconds = total / 1000.0,
             Frames = f.Length,
             Avg = f.Length / (total / 1000.0),
-            Low1 = si(0.01),
-            Low01 = si(0.001),
+            Low1 = LowFps(0.01),
+            Low01 = LowFps(0.001),
             Stutters = stutters,
             Graph = graph,
             CappedAt = locked ? capped : 0,
@@ -216,11 +216,11 @@ public static class Benchmark {
             stopLoad.Cancel();
             return (null, "Cancelled — measuring needs admin permission.");
         }
-        LoadSummary? load1 = null;
+        LoadSummary? summary = null;
         if (code != 0) stopLoad.Cancel();   // the helper is gone: no reason to finish the sample
         // Waiting for the sampler is bounded, so a finished or failed helper
         // is not kept on the screen; cancelling is answered immediately.
-        try { if (load.Wait(TimeSpan.FromSeconds(20))) load1 = load.Result; else stopLoad.Cancel(); } catch { }
+        try { if (load.Wait(TimeSpan.FromSeconds(20))) summary = load.Result; else stopLoad.Cancel(); } catch { }
 
         string csv = Path.Combine(BenchDir, $"bench_{uid}.csv");
         // Exit codes come from RunHelper: 5 when the folder lock fails, 3 when the recorder
@@ -235,7 +235,7 @@ public static class Benchmark {
         try {
             var run = Compute(ParseCsv(File.ReadLines(csv)));
             run.Id = uid; run.Label = label; run.Game = game; run.When = DateTime.Now;
-            run.Load = load1;
+            run.Load = summary;
             Add(run);
             return (run, null);
         } catch (Exception e) when (e is InvalidOperationException or InvalidDataException or IOException) {

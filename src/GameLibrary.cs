@@ -160,10 +160,10 @@ public static class GameLibrary
         var gui = Path.Combine(fx, "FiveM.exe");
         if (!File.Exists(gui)) return;
         var exes = new List<string> { gui };
-        var token = Path.Combine(fx, "FiveM.app", "data", "cache", "subprocess");
+        var subprocess = Path.Combine(fx, "FiveM.app", "data", "cache", "subprocess");
         // Takes any exe in the subprocess cache matching FiveM_*GTAProcess.exe, so all of them go
         // into the exe list.
-        if (Directory.Exists(token)) exes.AddRange(Directory.GetFiles(token, "FiveM_*GTAProcess.exe"));
+        if (Directory.Exists(subprocess)) exes.AddRange(Directory.GetFiles(subprocess, "FiveM_*GTAProcess.exe"));
         // The exe list is built by hand and not filtered for size, so FiveM is never dropped by
         // the 1 MB rule.
         list.Add(new GameInfo("FiveM", "FiveM", fx, gui, exes));

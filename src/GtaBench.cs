@@ -220,22 +220,22 @@ public static class GtaBench
             Process? proc = null;
             // Counted from just after launch, polled every 2 seconds. 10 minutes leaves room for
             // launcher sign-in or updates.
-            var deadline = DateTime.Now;
+            var launched = DateTime.Now;
             while (proc == null)
             {
                 proc = Process.GetProcessesByName("GTA5").FirstOrDefault();
-                if (proc == null && DateTime.Now - deadline > TimeSpan.FromMinutes(10))
+                if (proc == null && DateTime.Now - launched > TimeSpan.FromMinutes(10))
                 {
                     if (Restore(p)) File.Delete(PendingPath);
                     return (null, "GTA V didn't start within 10 minutes (launcher update or sign-in?). Nothing was changed.");
                 }
-                Thread(2);
+                Sleep(2);
             }
             progress("GTA V is running its benchmark (about 2–4 minutes with loading). Don't touch the PC until it closes by itself.");
             using (proc)
                 if (!proc.WaitForExit((int)TimeSpan.FromMinutes(20).TotalMilliseconds))
                     return (null, "The benchmark took over 20 minutes. Close GTA V; your settings are put back the next time you open Benchmark.");
-            Thread(3); // the .txt files are written a moment after the game closes
+            Sleep(3); // the .txt files are written a moment after the game closes
             if (Restore(p)) File.Delete(PendingPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
@@ -275,7 +275,7 @@ public static class GtaBench
         catch (InvalidOperationException ex) { return (null, ex.Message); }
     }
 
-    private static void Thread(int s) => System.Threading.Thread.Sleep(s * 1000);
+    private static void Sleep(int s) => Thread.Sleep(s * 1000);
 
     /// <summary>
     /// Keeps the lines after the first one starting "=== SETTINGS", without blank lines. Without

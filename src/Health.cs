@@ -81,9 +81,9 @@ public static class Health {
     /// `gamePid` scopes the GPU-usage counter to the game's own process instances.</summary>
     public static LoadSummary? Sample(int gamePid, int seconds, int startDelay, CancellationToken stop) {
         // The 180 s wait for PresentMon is measured from this start time.
-        var deadline = DateTime.Now;
+        var started = DateTime.Now;
         while (Process.GetProcessesByName("PresentMon").Length == 0) {
-            if (stop.IsCancellationRequested || DateTime.Now - deadline > TimeSpan.FromSeconds(180)) return null;
+            if (stop.IsCancellationRequested || DateTime.Now - started > TimeSpan.FromSeconds(180)) return null;
             Thread.Sleep(250);
         }
         // WaitOne returns true when cancellation fires during the start delay, which aborts

@@ -318,7 +318,7 @@ public partial class MainWindow
         // missing on either side counts as 0.
         var max = Math.Max(1, Math.Max(before?.Graph.DefaultIfEmpty(0).Max() ?? 0d,
             after?.Graph.DefaultIfEmpty(0).Max() ?? 0d));
-        System.Windows.Point[] P(BenchRun? r)
+        System.Windows.Point[] Points(BenchRun? r)
         {
             // A single point cannot make a line, so a graph with fewer than 2 samples draws
             // nothing.
@@ -329,8 +329,8 @@ public partial class MainWindow
             return r.Graph.Select((v, i) => new System.Windows.Point(
                 n == 1 ? 0 : (double)i / (n - 1), (18 - 16.0 * v / max) * 10)).ToArray();
         }
-        BenchLineBefore.Points = new PointCollection(P(before));
-        BenchLineAfter.Points = new PointCollection(P(after));
+        BenchLineBefore.Points = new PointCollection(Points(before));
+        BenchLineAfter.Points = new PointCollection(Points(after));
     }
 
     private async void BenchMeasure_Click(object sender, RoutedEventArgs e)
@@ -346,9 +346,8 @@ public partial class MainWindow
             try
             {
                 var (run, result) = await Task.Run(() => GtaBench.Run(label, s => Dispatcher.Invoke(() => OptMsg.Text = s)));
-                // GtaBench reports a missing install with this exact text. If its wording changes,
-                // the folder picker will no longer appear.
-                if (result == "GTA V wasn't found on this PC.")
+                // A missing install opens the folder picker.
+                if (result == GtaBench.NotFound)
                 {
                     var dlg = new OpenFolderDialog { Title = "Locate GTA V — pick the folder that has GTA5.exe in it" };
                     if (dlg.ShowDialog(this) != true)
@@ -365,11 +364,10 @@ public partial class MainWindow
             finally { BenchBar.IsEnabled = true; }
             return;
         }
-        OptMsg.Text = $"Measuring {game.Value.Item2} ({label.ToLowerInvariant()}). Accept the admin prompt, then switch to the game — recording starts in 10 s and takes 60 s. Stay in the same spot.";
+        OptMsg.Text = $"Measuring {game.Value.Name} ({label.ToLowerInvariant()}). Accept the admin prompt, then switch to the game — recording starts in 10 s and takes 60 s. Stay in the same spot.";
         try
         {
-            // Item1 and Item2 come from FindGame. Item2 is the name shown to the user.
-            var (run, error) = await Task.Run(() => Benchmark.Measure(game.Value.Item1, game.Value.Item2, label));
+            var (run, error) = await Task.Run(() => Benchmark.Measure(game.Value.Pid, game.Value.Name, label));
             ShowBenchmark(error ?? $"{label}: {run.Avg:F1} FPS average · {run.Low1:F1} FPS 1% low · {run.Stutters} stutter(s) in {run.Seconds:F0} s. Measure again for a steadier number."
                 + (run.CappedAt > 0 ? $"\n⚠ FPS was locked at {run.CappedAt} (FPS limit or V-Sync): turn the limit off before benchmarking, or before/after will look the same." : "")
                 + (run.Load is { } lv ? "\n" + lv.Verdict() : ""));

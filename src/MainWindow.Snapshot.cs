@@ -15,7 +15,7 @@ public partial class MainWindow : Window
         // The search runs off the UI thread; the dialog and the status text stay on it.
         var found = await Task.Run(PcCheck.FindBloat);
         if (found.Count == 0) { OptMsg.Text = "No bloatware found."; return; }
-        var names = string.Join(", ", found.Select(PcCheck.Friendly_));
+        var names = string.Join(", ", found.Select(PcCheck.FriendlyName));
         // Removal is per account and only proceeds on Yes; any other answer clears the message and
         // changes nothing.
         if (MessageBox.Show(this, "Remove these preinstalled apps for your account?\n\n" + names

@@ -235,7 +235,7 @@ public static class PcCheck
     /// <summary>
     /// Falls back to the last dotted segment, so "Microsoft.BingWeather" shows as "BingWeather".
     /// </summary>
-    public static string Friendly_(string pkg) => Friendly.TryGetValue(pkg, out var f) ? f : pkg.Split('.').Last();
+    public static string FriendlyName(string pkg) => Friendly.TryGetValue(pkg, out var f) ? f : pkg.Split('.').Last();
 
     public static List<string> FindBloat()
     {

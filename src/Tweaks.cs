@@ -10,15 +10,15 @@ public class OptStep : System.ComponentModel.INotifyPropertyChanged
     public string Title { get; }
     public string Detail { get; }
     private string _result = "";
-    private string _brush = "InkSoft";
+    private string _tone = "InkSoft";
     public OptStep(string title, string detail) { Title = title; Detail = detail; }
     public string Result { get => _result; set { _result = value; Changed(); } }
-    public string Tone { get => _brush; set { _brush = value; Changed(); Changed(nameof(ResultBrush)); } }
+    public string Tone { get => _tone; set { _tone = value; Changed(); Changed(nameof(ResultBrush)); } }
     /// <summary>
     /// The brush is looked up by resource key at read time. Setting Tone to an unknown key makes
     /// this cast return null.
     /// </summary>
-    public System.Windows.Media.Brush ResultBrush => (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[_brush];
+    public System.Windows.Media.Brush ResultBrush => (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[_tone];
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     private void Changed([System.Runtime.CompilerServices.CallerMemberName] string? p = null) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(p));
 }
@@ -172,7 +172,7 @@ public static class NvProfile
         // 1, the app count equals the FiveM app keys we recorded, and it holds one setting.
         if (ours && apps == ourApps && settings == 1)
         {
-            if (F<D2>(0x17093206u)(s.H, prof) != 0) throw new InvalidOperationException("NVAPI profile delete failed");
+            if (F<DDeleteProfile>(0x17093206u)(s.H, prof) != 0) throw new InvalidOperationException("NVAPI profile delete failed");
             return $"✓ NVIDIA profile \"{OwnProfile}\" removed";
         }
         // If the user added apps or settings, the profile stays. Only our power setting is
@@ -240,34 +240,34 @@ public static class NvProfile
     private sealed class Session : IDisposable
     {
         public nint H, Base;
-        private readonly D1 _destroy;
+        private readonly DSession _destroy;
         public Session()
         {
             // The initialise call must succeed before any other NVAPI function is looked up or
             // called.
-            if (F<D0>(0x0150E828u)() != 0) throw new InvalidOperationException("NVAPI init failed");
-            if (F<DOut>(0x0694D52Eu)(out H) != 0) throw new InvalidOperationException("NVAPI session failed");
+            if (F<DInit>(0x0150E828u)() != 0) throw new InvalidOperationException("NVAPI init failed");
+            if (F<DCreateSession>(0x0694D52Eu)(out H) != 0) throw new InvalidOperationException("NVAPI session failed");
             // The destroy function is looked up before loading, so Dispose does not need a lookup
             // that could throw.
-            _destroy = F<D1>(0xDAD9CFF8u);
+            _destroy = F<DSession>(0xDAD9CFF8u);
             // A failure from here on destroys the session itself: the caller never gets it to dispose.
-            if (F<D1>(0x375DBD6Bu)(H) != 0) { Dispose(); throw new InvalidOperationException("NVAPI load failed"); }
+            if (F<DSession>(0x375DBD6Bu)(H) != 0) { Dispose(); throw new InvalidOperationException("NVAPI load failed"); }
             if (F<DProfile>(0xDA8466A0u)(H, out Base) != 0) { Dispose(); throw new InvalidOperationException("NVAPI profile failed"); }
         }
-        public void Save() { if (F<D1>(0xFCBC7E14u)(H) != 0) throw new InvalidOperationException("NVAPI save failed"); }
+        public void Save() { if (F<DSession>(0xFCBC7E14u)(H) != 0) throw new InvalidOperationException("NVAPI save failed"); }
         /// <summary>
         /// Dispose swallows errors so that cleanup cannot hide the exception being reported.
         /// </summary>
         public void Dispose() { try { _destroy(H); } catch { } }
     }
 
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int D0();
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int D1(nint h);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DOut(out nint h);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DInit();
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DSession(nint h);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DCreateSession(out nint h);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DProfile(nint h, out nint profile);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DCreateProfile(nint h, nint profileInfo, out nint profile);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DFindProfile(nint h, nint profileName, out nint profile);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int D2(nint h, nint profile);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DDeleteProfile(nint h, nint profile);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DInfo(nint h, nint profile, nint profileInfo);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DCreateApp(nint h, nint profile, nint application);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int DFindApp(nint h, nint appName, out nint profile, nint application);
