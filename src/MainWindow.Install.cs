@@ -77,8 +77,8 @@ public partial class MainWindow
     {
         // Only this one mod offers an add-on, and only while that add-on is neither installed nor
         // busy; otherwise no dialog appears.
-        if (it.Info.Id != "panorama_visual") return null;
-        var p = _items.FirstOrDefault(i => i.Info.Id == "partikel" && !i.Installed && !i.Busy);
+        if (it.Info.Id != ModItem.AddonParent) return null;
+        var p = _items.FirstOrDefault(i => i.Info.Id == ModItem.AddonId && !i.Installed && !i.Busy);
         if (p == null) return null;
         OfferImg.ImageSource = p.Thumb;
         OfferFor.Text = "Add-on for " + it.Name;
@@ -109,12 +109,12 @@ public partial class MainWindow
         if (_playing) return;
         // Unlike a single install, a bundle adds particles after the look mod without asking.
         var offerDl = _items.Where(m => b.Contains(m.Info.Id) && !m.Installed && !m.Busy)                      // the looks ask to add particles too
-            .Select(m => m.Info.Id == "panorama_visual" ? _items.FirstOrDefault(i => i.Info.Id == "partikel" && !i.Installed && !i.Busy) : null).OfType<ModItem>().FirstOrDefault();
+            .Select(m => m.Info.Id == ModItem.AddonParent ? _items.FirstOrDefault(i => i.Info.Id == ModItem.AddonId && !i.Installed && !i.Busy) : null).OfType<ModItem>().FirstOrDefault();
         var queue = _items.Where(m => b.Contains(m.Info.Id) && !m.Installed && !m.Busy).ToList();
         // FindIndex finds the look mod that triggered the offer, and +1 places particles straight
         // after it. For example, a queue of [a, panorama_visual, b] becomes [a, panorama_visual,
         // partikel, b].
-        if (offerDl != null) queue.Insert(queue.FindIndex(m => m.Info.Id == "panorama_visual") + 1, offerDl);
+        if (offerDl != null) queue.Insert(queue.FindIndex(m => m.Info.Id == ModItem.AddonParent) + 1, offerDl);
         if (queue.Count == 0) { Notify(NoteKind.Ok, b.Name + " already installed", "Open Mods to update it anytime."); return; }
         Notify(NoteKind.Ok, "Downloading " + b.Name, "Each mod downloads in turn. Keep FiveM closed until it finishes.");
         foreach (var m in queue)
@@ -329,10 +329,9 @@ public partial class MainWindow
             {
                 CornerRadius = new CornerRadius(13), Margin = new Thickness(3, 0, 3, 0),
                 VerticalAlignment = VerticalAlignment.Bottom,
-                Height = live ? 20 + (psource() * 24) : 44,
+                Height = live ? 20 + (pill * 24) : 44,
                 Background = (Brush)FindResource(live ? "Accent" : "Track")
             });
-            double psource() => pill;
         }
     }
 

@@ -377,8 +377,8 @@ namespace TellaNex
 
         private void LinkAddon()
         {
-            var look = _items.FirstOrDefault(i => i.Info.Id == "panorama_visual");
-            if (look != null) look.Addon = _items.FirstOrDefault(i => i.Info.Id == "partikel");
+            var look = _items.FirstOrDefault(i => i.Info.Id == ModItem.AddonParent);
+            if (look != null) look.Addon = _items.FirstOrDefault(i => i.Info.Id == ModItem.AddonId);
             System.Windows.Data.CollectionViewSource.GetDefaultView(_items).Refresh();
         }
 

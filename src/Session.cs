@@ -41,7 +41,7 @@ public static class Session
         // Only file names are compared, case-insensitively, so a foreign rpf with the same name as
         // one of ours is treated as ours.
         return Directory.GetFiles(modsFolder, "*.rpf").Select(Path.GetFileName)
-            .Where(n => !ours.Contains(n)!).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)!.ToArray();
+            .Where(n => !ours.Contains(n)).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
     /// <summary>At least one delivered mod is an rpf (so neutralising its order file is worth it).</summary>
