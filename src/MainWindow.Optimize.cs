@@ -187,15 +187,15 @@ public partial class MainWindow
     {
         // At most 3 folders are opened, so ticking many rows can't flood the desktop with Explorer
         // windows.
-        foreach (var r in Ticked().Where(r => r.F.File != null).Take(3))
-            try { ScanFix.OpenFolder(r.F.File!); } catch (Exception ex) { OptMsg.Text = ex.Message; }
+        foreach (var r in Ticked().Where(r => r.Finding.File != null).Take(3))
+            try { ScanFix.OpenFolder(r.Finding.File!); } catch (Exception ex) { OptMsg.Text = ex.Message; }
     }
 
     private async void ScanDefender_Click(object sender, RoutedEventArgs e)
     {
         // Only rows whose file still exists on disk are scanned. When the tick check finds nothing
         // ticked it has already shown its own message, so none is added here.
-        var rows = Ticked().Where(r => r.F.File != null && File.Exists(r.F.File)).ToList();
+        var rows = Ticked().Where(r => r.Finding.File != null && File.Exists(r.Finding.File)).ToList();
         if (rows.Count == 0)
         {
             if (_scanRows.Any(r => r.Selected)) OptMsg.Text = "The ticked rows have no file to scan.";
@@ -204,8 +204,8 @@ public partial class MainWindow
         ScanBar.IsEnabled = false;
         foreach (var r in rows)
         {
-            OptMsg.Text = "Microsoft Defender is scanning " + System.IO.Path.GetFileName(r.F.File) + "…";
-            var result = await Task.Run(() => ScanFix.DefenderScan(r.F.File!));
+            OptMsg.Text = "Microsoft Defender is scanning " + System.IO.Path.GetFileName(r.Finding.File) + "…";
+            var result = await Task.Run(() => ScanFix.DefenderScan(r.Finding.File!));
             r.Result = result;
             // A result starting with ✗ means Defender flagged the file and ✓ means it came back
             // clean. Anything else is shown as a warning.
@@ -220,11 +220,11 @@ public partial class MainWindow
         var rows = Ticked();
         if (rows.Count == 0) return;
         if (MessageBox.Show(this,
-                $"Quarantine {rows.Count} item(s)?\n\n{string.Join("\n", rows.Select(r => "• " + (r.F.File ?? r.Title)))}\n\nTheir autostart entry is turned off and the file is moved to the RALDEVEX LABS quarantine folder. Nothing is deleted: \"Undo quarantine\" puts everything back.",
+                $"Quarantine {rows.Count} item(s)?\n\n{string.Join("\n", rows.Select(r => "• " + (r.Finding.File ?? r.Title)))}\n\nTheir autostart entry is turned off and the file is moved to the RALDEVEX LABS quarantine folder. Nothing is deleted: \"Undo quarantine\" puts everything back.",
                 "RALDEVEX LABS — Quarantine", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         // A file that's running can't be moved: ask (here, on the UI thread), then end those programs.
-        var running = rows.Where(r => r.F.File != null).SelectMany(r => ScanFix.Running(r.F.File!)).ToList();
+        var running = rows.Where(r => r.Finding.File != null).SelectMany(r => ScanFix.Running(r.Finding.File!)).ToList();
         bool end = false;
         if (running.Count > 0)
             end = MessageBox.Show(this,
@@ -241,7 +241,7 @@ public partial class MainWindow
             {
                 // Rows are quarantined one at a time. A failure marks only that row, and the rest
                 // still go ahead.
-                var result = await Task.Run(() => ScanFix.Quarantine(r.F, end));
+                var result = await Task.Run(() => ScanFix.Quarantine(r.Finding, end));
                 r.Result = result;
                 r.Tone = result.StartsWith("✓") ? "Ok" : "Warn";
             }

@@ -10,7 +10,7 @@ public partial class MainWindow
 {
     /// <summary>Lightbox fade on its opacity: once the animation's done, drop
     /// it off the visual tree so clicks reach the window again.</summary>
-    private void LightboxFade_Completed(object a, EventArgs o)
+    private void LightboxFade_Completed(object sender, EventArgs e)
     {
         // The near-zero check leaves the lightbox visible if the fade ended early because a new
         // fade-in took over.
